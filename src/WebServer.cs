@@ -216,13 +216,14 @@ namespace V5600
 
             request.finProcesamientoRecepcion();
 
-            // "hh" gives a 12-hour hour, so morning and afternoon times share values.
-            fechaActual = DateTime.Now.ToString("yyyyMMddhhmmss") + ".000";
+            fechaActual = DateTime.Now.ToString("yyyyMMddHHmmss") + ".000";
             string correlativo = request.Post["correlativo"];
 
             string responder = "\x0BMSH|^~\\&|||||" + fechaActual + "||ACK^ACK|" + fechaActual + "|P|2.5||||||UNICODE UTF-8|||\r";
             responder += "MSA|AA|" + correlativo + "\r";
             responder += "\x1C\r";
+            request.ss_mensaje_respuesta = responder;
+            request.generarLog(true);
             
             Console.WriteLine(responder.Replace('\r', '\n'));
 
@@ -231,7 +232,7 @@ namespace V5600
 
         private void ProcesarRespuestaOrdenLaboratorio(Request request, NetworkStream stream)
         {
-            string fechaActual = DateTime.Now.ToString("yyyyMMddhhmmss") + ".000";
+            string fechaActual = DateTime.Now.ToString("yyyyMMddHHmmss") + ".000";
             string correlativo = request.Post["correlativo"];
 
             string responder = "\x0BMSH|^~\\&|||||" + fechaActual + "||ACK^ACK|" + fechaActual + "|P|2.5||||||UNICODE UTF-8|||\r";
@@ -247,7 +248,7 @@ namespace V5600
 
         private void ProcesarSolicitud(Request request, NetworkStream stream)
         {
-            string fechaActual = DateTime.Now.ToString("yyyyMMddhhmmss") + ".000";
+            string fechaActual = DateTime.Now.ToString("yyyyMMddHHmmss") + ".000";
             string correlativo = request.Post["correlativo"];
             Correlativo = correlativo;
 
@@ -257,6 +258,8 @@ namespace V5600
 
             request.finProcesamientoRecepcion();
             request.ss_mensaje_respuesta = responder;
+            request.generarLog(true);
+            PorProcesar.Add(request);
 
             Console.WriteLine(responder.Replace('\r', '\n'));
 
@@ -311,7 +314,7 @@ namespace V5600
                         }
                         else
                         {
-                            string fechaActual = DateTime.Now.ToString("yyyyMMddhhmmss") + ".000";
+                            string fechaActual = DateTime.Now.ToString("yyyyMMddHHmmss") + ".000";
                             request.aa_mensaje_enviado = "\x0BMSH|^~\\&|||||" + fechaActual + "||RSP^ZOS^RSP_ZOS|" + fechaActual + "|P|2.5||||||UNICODE UTF-8|||\r";
                             request.aa_mensaje_enviado += "QAK|" + fechaActual + "|NF|ZOS^Lab Order Specimen Query|0||\r";
                             request.aa_mensaje_enviado += "QPD|ZOS^Lab Order Specimen Query|" + fechaActual + "|" + idRegistro + "|||||||A||\r\x1C\r";
