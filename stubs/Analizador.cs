@@ -18,7 +18,7 @@ if (args[0] == "escuchar")
         // MSA-2 echoes the received MSH-10.
         string[] msh = mensaje.Split('\r')[0].Split('|');
         string fecha = DateTime.Now.ToString("yyyyMMddHHmmss");
-        string ack = "\x0BMSH|^~\\&|||||" + fecha + "||ACK^ACK|" + fecha + "|P|2.5\rMSA|AA|" + (msh.Length > 9 ? msh[9] : "") + "\r\x1C\r";
+        string ack = "\x0BMSH|^~\\&|||||" + fecha + "||ACK^ACK|" + fecha + "|P|2.5\rMSA|AA|" + msh[9] + "\r\x1C\r";
         cliente.GetStream().Write(Encoding.ASCII.GetBytes(ack));
     }
 }

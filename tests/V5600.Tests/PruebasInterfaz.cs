@@ -53,7 +53,14 @@ namespace V5600.Tests
             Interfaz_V5600.PuertoMáquina = PuertoLibre();
             Interfaz_V5600.TamañoMáximo = tamañoMáximo;
             Interfaz_V5600.TiempoMáximo = 300;
+            return Arrancar();
+        }
 
+        /// <summary>
+        /// Builds and starts the server as Program.Main does, and connects to it on PuertoLocal.
+        /// </summary>
+        static TcpClient Arrancar()
+        {
             WebServer server = new WebServer();
             server.Iniciar();
             new Thread(server.Listen) { IsBackground = true }.Start();
@@ -88,10 +95,7 @@ namespace V5600.Tests
             Interfaz_V5600.CargarConfiguración();
             Assert.Equal((Carpeta, puerto, "l.txt", 100, 50), (Interfaz_V5600.Ruta, Interfaz_V5600.PuertoLocal, Interfaz_V5600.Logs, Interfaz_V5600.TamañoMáximo, Interfaz_V5600.TiempoMáximo));
 
-            WebServer server = new WebServer();
-            server.Iniciar();
-            new Thread(server.Listen) { IsBackground = true }.Start();
-            using (TcpClient cliente = new TcpClient("127.0.0.1", puerto))
+            using (TcpClient cliente = Arrancar())
                 Assert.True(cliente.Connected);
 
             File.WriteAllText(conf, "ruta=" + Carpeta + "\n");
