@@ -22,7 +22,7 @@ namespace V5600
         static public void CargarConfiguración()
         {
             // The path is fixed; a missing file throws here, before any default below can be used.
-            StreamReader sr = new StreamReader(@"C:\ripit\conf_V5600.txt");
+            using StreamReader sr = new StreamReader(@"C:\ripit\conf_V5600.txt");
             // These defaults are set before the file is read, so any matching key in the file
             // overrides them.
             Logs = @"C:\ripit\log_V5600.txt";

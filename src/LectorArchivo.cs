@@ -81,7 +81,7 @@ namespace V5600
             // Archivos has three columns, so Length/3 is the row count.
             for (int i = 0; i < Archivos.Length/3; i++)
             {
-                StreamReader sr = new StreamReader(Archivos[i, 0]);
+                using StreamReader sr = new StreamReader(Archivos[i, 0]);
                 string line = "";
                 while ((line = sr.ReadLine()) != null)
                 {

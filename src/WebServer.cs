@@ -85,38 +85,47 @@ namespace V5600
                     byte[] myReadBuffer = new byte[Interfaz_V5600.TamañoMáximo];
 
                     TcpClient tc = Listener.AcceptTcpClient();
-                    NetworkStream ns = tc.GetStream();
-
-                    // Several messages can arrive on one connection. The loop ends when the peer
-                    // closes or a message grows too large.
-                    while (true)
+                    try
                     {
-                        int numberOfBytesRead;
-                        string myCompleteMessage = "";
-                        do
+                        NetworkStream ns = tc.GetStream();
+
+                        // Several messages can arrive on one connection. The loop ends when the peer
+                        // closes or a message grows too large.
+                        while (true)
                         {
-                            numberOfBytesRead = ns.Read(myReadBuffer, 0, myReadBuffer.Length);
+                            int numberOfBytesRead;
+                            string myCompleteMessage = "";
+                            do
+                            {
+                                numberOfBytesRead = ns.Read(myReadBuffer, 0, myReadBuffer.Length);
+                                if (numberOfBytesRead == 0)
+                                    break;
+                                myCompleteMessage += System.Text.Encoding.ASCII.GetString(myReadBuffer, 0, numberOfBytesRead);
+                                if (myCompleteMessage.Length > Interfaz_V5600.TamañoMáximo)
+                                {
+                                    numberOfBytesRead = 0;
+                                    break;
+                                }
+                            } while (!myCompleteMessage.Contains("\x1C\r"));
+                        
+                            // A closed stream or an oversized message drops the client without a
+                            // reply.
                             if (numberOfBytesRead == 0)
                                 break;
-                            myCompleteMessage += System.Text.Encoding.ASCII.GetString(myReadBuffer, 0, numberOfBytesRead);
-                            if (myCompleteMessage.Length > Interfaz_V5600.TamañoMáximo)
-                            {
-                                numberOfBytesRead = 0;
-                                break;
-                            }
-                        } while (!myCompleteMessage.Contains("\x1C\r"));
-                        
-                        // A closed stream or an oversized message drops the client without a
-                        // reply.
-                        if (numberOfBytesRead == 0)
-                            break;
 
-                        DateTime tiempoRecepcion = DateTime.Now;
-                        Request request = GetRequest(myCompleteMessage, tiempoRecepcion);
-                        ProcessRequest(request, ns);
+                            DateTime tiempoRecepcion = DateTime.Now;
+                            Request request = GetRequest(myCompleteMessage, tiempoRecepcion);
+                            ProcessRequest(request, ns);
+                        }
                     }
-
-                    tc.Close();
+                    catch(Exception e)
+                    {
+                        Console.WriteLine(e);
+                    }
+                    finally
+                    {
+                        tc.Close();
+                    }
                 }
             }
             catch(Exception e)

@@ -108,7 +108,8 @@ namespace V5600.Tests
         public void ResultadoSeGuardaEnResultadoYRespaldoYSeConfirma()
         {
             TcpClient cliente = Iniciar();
-            string respuesta = Enviar(cliente, "MSH|^~\\&|||||20261213120000||OUL^R23^OUL_R23|C7|P|2.5||||||UNICODE UTF-8|||\rSPM|1|M1\r");
+            string mensaje = "MSH|^~\\&|||||20261213120000||OUL^R23^OUL_R23|C7|P|2.5||||||UNICODE UTF-8|||\rSPM|1|M1\r";
+            string respuesta = Enviar(cliente, mensaje);
 
             string archivo = "R_V5600_" + DateTime.Now.ToString("yyyyMMdd") + ".txt";
             string resultado = File.ReadAllText(Carpeta + archivo);
@@ -120,6 +121,13 @@ namespace V5600.Tests
             Assert.InRange(msh7, DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
 
             Assert.Matches(@"^\d+;Recepcion;.*\|C7\|.*SPM\|1\|M1♪\x1C♪;\x0BMSH.*♪MSA\|AA\|C7♪\x1C♪$", Log().Single());
+
+            // A failed write closes only this connection; the next one is still served.
+            Directory.Delete(Carpeta + "respaldo/", true);
+            Assert.Equal("", Enviar(cliente, mensaje));
+            Directory.CreateDirectory(Carpeta + "respaldo/");
+            using TcpClient otro = new TcpClient("127.0.0.1", Interfaz_V5600.PuertoLocal) { ReceiveTimeout = 15000 };
+            Assert.EndsWith("\rMSA|AA|C7\r\x1C\r", Enviar(otro, mensaje));
         }
 
         [Fact]
