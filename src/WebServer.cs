@@ -150,7 +150,7 @@ namespace V5600
                 byte[] mensajeEnviar = System.Text.Encoding.ASCII.GetBytes(request.aa_mensaje_enviado);
                 try
                 {
-                    Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    using Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     sender.Connect(ipe);
                     request.aa_timestamp_envio = DateTime.Now;
 
