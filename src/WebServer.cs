@@ -51,20 +51,18 @@ namespace V5600
 
         private void ConsultaEspera()
         {
-            Request r = null;
             while(true)
             {
                 // Only the newest queued request is checked. Once it is older than TiempoMáximo ms
                 // (6000 by default), the whole queue is sent.
                 if(PorProcesar.Count > 0)
                 {
-                    r = PorProcesar.Last();
+                    Request r = PorProcesar.Last();
                     TimeSpan temp = DateTime.Now - r.ss_timestamp_llegada;
                     Console.WriteLine("Segundos "+temp.TotalMilliseconds);
                     if (temp.TotalMilliseconds > Interfaz_V5600.TiempoMáximo)
                     {
                         EnviarAnalisis();
-                        r = null;
                     }
                 }
                 Thread.Sleep(500);
@@ -154,15 +152,11 @@ namespace V5600
                     sender.Connect(ipe);
                     request.aa_timestamp_envio = DateTime.Now;
 
-                    int bytesSend = sender.Send(mensajeEnviar);
+                    sender.Send(mensajeEnviar);
 
-                    string responder = "";
                     byte[] bytes = new byte[Interfaz_V5600.TamañoMáximo];
-                    int bytesRec = 0;
-                    bytesRec = sender.Receive(bytes);
-                    responder += System.Text.Encoding.ASCII.GetString(bytes, 0, bytesRec);
-
-                    request.aa_mensaje_recivido = responder;
+                    int bytesRec = sender.Receive(bytes);
+                    request.aa_mensaje_recivido = System.Text.Encoding.ASCII.GetString(bytes, 0, bytesRec);
                     request.finProcesamientoAnalisis();
                     request.generarLog(false);
 
@@ -242,7 +236,6 @@ namespace V5600
         private void ProcesarRespuestaOrdenLaboratorio(Request request, NetworkStream stream)
         {
             string fechaActual = DateTime.Now.ToString("yyyyMMddHHmmss") + ".000";
-            string correlativo = request.Post["correlativo"];
 
             string responder = "\x0BMSH|^~\\&|||||" + fechaActual + "||ACK^ACK|" + fechaActual + "|P|2.5||||||UNICODE UTF-8|||\r";
             // This uses the control id saved by the latest query, not the id of this message.
@@ -257,9 +250,7 @@ namespace V5600
 
         private void ProcesarSolicitud(Request request, NetworkStream stream)
         {
-            string fechaActual = DateTime.Now.ToString("yyyyMMddHHmmss") + ".000";
-            string correlativo = request.Post["correlativo"];
-            Correlativo = correlativo;
+            Correlativo = request.Post["correlativo"];
 
             // The reply was prepared in GetRequest: either the stored order line or a not-found
             // response.
@@ -277,9 +268,6 @@ namespace V5600
 
         private void GenerateResponse(string content, NetworkStream stream, string responseHeader)
         {
-            string responder = "";
-            responder += content;
-
             byte[] respBytes = System.Text.Encoding.ASCII.GetBytes(content);
 
             stream.Write(respBytes, 0, respBytes.Length);
@@ -319,7 +307,7 @@ namespace V5600
                         string encontrado = Lector.BuscarID(idRegistro);
                         if (encontrado != null)
                         {
-                            request.aa_mensaje_enviado = "\x0B"+ Lector.BuscarID(idRegistro) + "\x1C\r";
+                            request.aa_mensaje_enviado = "\x0B"+ encontrado + "\x1C\r";
                         }
                         else
                         {
