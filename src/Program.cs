@@ -1,6 +1,4 @@
 using System;
-using System.Net.Sockets;
-using Microsoft.Win32;
 
 namespace V5600
 {
