@@ -50,9 +50,9 @@ namespace V5600
                     {
                         for (int k = 0; k < 3; k++)
                         {
-                            string writer = filtrado[i, k];
+                            string aux = filtrado[i, k];
                             filtrado[i, k] = filtrado[j, k];
-                            filtrado[j, k] = writer;
+                            filtrado[j, k] = aux;
                         }
                     }
                     else if (long.Parse(filtrado[i, 1]) == long.Parse(filtrado[j, 1]))
@@ -61,9 +61,9 @@ namespace V5600
                         {
                             for (int k = 0; k < 3; k++)
                             {
-                                string writer = filtrado[i, k];
+                                string aux = filtrado[i, k];
                                 filtrado[i, k] = filtrado[j, k];
-                                filtrado[j, k] = writer;
+                                filtrado[j, k] = aux;
                             }
                         }
                     }
